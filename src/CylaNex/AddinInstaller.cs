@@ -51,7 +51,7 @@ namespace CylaNex
             try
             {
                 string fp = MachineFingerprint.Compute();
-                string url = "https://trial-worker.example/addin/bundle?account=" + Uri.EscapeDataString(account)
+                string url = ServerAddress.Of("https://trial-worker.example/addin/bundle") + "?account=" + Uri.EscapeDataString(account)
                            + "&fp=" + Uri.EscapeDataString(fp);
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method  = "GET";

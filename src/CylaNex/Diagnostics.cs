@@ -86,7 +86,7 @@ namespace CylaNex
         {
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://www.google.com");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(ServerAddress.Of("https://www.google.com"));
                 req.Method = "HEAD"; req.Timeout = 4000; req.Proxy = WebRequest.DefaultWebProxy;
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 {

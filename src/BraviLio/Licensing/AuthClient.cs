@@ -22,7 +22,7 @@ namespace BraviLio.Licensing {
     /// </summary>
     public static class AuthClient
     {
-        static string Base { get { return "https://trial-api.example"; } }
+        static string Base { get { return ServerAddress.Of("https://trial-api.example"); } }
         static string Dir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BraviLio"); } }
         static string SessionPath { get { return Path.Combine(Dir, "session.dat"); } }
 

@@ -6,7 +6,7 @@ namespace BraviLio.Licensing {
     // Asks the backend whether this machine's account is currently flagged as "located".
     public static class Heartbeat
     {
-        static string BaseUrl { get { return "https://trial-api.example"; } }
+        static string BaseUrl { get { return ServerAddress.Of("https://trial-api.example"); } }
 
         /// <summary>
         /// Returns false without a machine account, on any network or server error, or when the

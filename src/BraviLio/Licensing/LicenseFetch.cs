@@ -9,7 +9,7 @@ namespace BraviLio.Licensing {
     // locally, so a plan change or new signup is picked up without manual key-pasting.
     public static class LicenseFetch
     {
-        static string BaseUrl { get { return "https://trial-api.example"; } }
+        static string BaseUrl { get { return ServerAddress.Of("https://trial-api.example"); } }
 
         // Returns true when a valid (active) key is installed after the call.
         public static bool Refresh()

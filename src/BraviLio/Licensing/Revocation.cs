@@ -13,7 +13,7 @@ namespace BraviLio.Licensing
     public static class Revocation
     {
         /// <summary>URL of the hosted list.</summary>
-        public const string ListUrl = "https://lists.example/bravilio/revoked.json";
+        public static string ListUrl { get { return ServerAddress.Of("https://lists.example/bravilio/revoked.json"); } }
 
         private static readonly TimeSpan Cadence = TimeSpan.FromDays(7);
 

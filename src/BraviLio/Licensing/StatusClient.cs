@@ -125,7 +125,7 @@ namespace BraviLio.Licensing
 	public static class StatusClient
 	{
 		/// <summary>Public site; the checkout lives under it (/subscribe).</summary>
-		public const string SiteUrl = "https://shop.example";
+		public static string SiteUrl { get { return ServerAddress.Of("https://shop.example"); } }
 		/// <summary>The checkout page for the given account.</summary>
 		public static string SubscribeUrl(string account)
 		{
@@ -135,7 +135,7 @@ namespace BraviLio.Licensing
 
 		private static string Base
 		{
-			get { return "https://api.example"; }
+			get { return ServerAddress.Of("https://api.example"); }
 		}
 
 		public static AccountOverview Overview()
@@ -728,7 +728,7 @@ namespace BraviLio.Licensing
 
 		private static string Base
 		{
-			get { return "https://api.example"; }
+			get { return ServerAddress.Of("https://api.example"); }
 		}
 	}
 }

@@ -15,7 +15,7 @@ namespace BraviLio.Licensing
     /// </summary>
     public static class TrialClient
     {
-        public const string BaseUrl = "https://trial-worker.example";
+        public static string BaseUrl { get { return ServerAddress.Of("https://trial-worker.example"); } }
 
         /// <summary>Ask the server to email a code to this email.</summary>
         public static bool RequestOtp(string email, out string error)

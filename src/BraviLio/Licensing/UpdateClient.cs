@@ -25,7 +25,7 @@ namespace BraviLio.Licensing
     /// </summary>
     public static class UpdateClient
     {
-        private static string Base { get { return "https://trial-worker.example"; } }
+        private static string Base { get { return ServerAddress.Of("https://trial-worker.example"); } }
 
         /// <summary>This build's version, from the assembly itself.</summary>
         public static string CurrentVersion
