@@ -14,6 +14,14 @@ namespace CylaNex
         private readonly float _s;
         private readonly TabControl _tabs = new TabControl();
         private readonly TabPage _accountTab = new TabPage("Account");
+        private readonly TabPage _seatsTab = new TabPage("Seats");
+        // The last reads of the account, shared by the Account page and the Seats tab.
+        private AuthResult _me;
+        private AccountOverview _overview;
+        private string _location;
+        private Label _accountInfo;
+        private TextBox _name, _phone;
+        private ListView _seatList;
 
         public MainForm()
         {
@@ -35,6 +43,8 @@ namespace CylaNex
             _tabs.Dock = DockStyle.Fill;
             _tabs.Font = F(9.5f);
             _tabs.TabPages.Add(_accountTab);
+            _tabs.TabPages.Add(_seatsTab);
+            _tabs.SelectedIndexChanged += (s, e) => OnTabShown();
             // The fill control goes in first so the header docks above it.
             Controls.Add(_tabs);
             Controls.Add(header);
@@ -77,6 +87,14 @@ namespace CylaNex
             return b;
         }
 
+        private TextBox Field(Control parent, string label, int x, int y, int w = 300, bool pw = false)
+        {
+            parent.Controls.Add(new Label { Text = label, Location = new Point(Z(x), Z(y)), AutoSize = true, Font = F(9f, FontStyle.Bold) });
+            TextBox tb = new TextBox { Location = new Point(Z(x), Z(y + 20)), Width = Z(w), Font = F(10f), UseSystemPasswordChar = pw };
+            parent.Controls.Add(tb);
+            return tb;
+        }
+
         private Label Msg(Control parent, int x, int y)
         {
             Label l = new Label { Location = new Point(Z(x), Z(y)), AutoSize = true, MaximumSize = new Size(Z(740 - x), 0), Font = F(9.5f) };
@@ -105,6 +123,21 @@ namespace CylaNex
             });
         }
 
+        /// <summary>Opens an address in the browser; where none can be started, the message gives the address.</summary>
+        private static void Open(string url, Label msg, string opened)
+        {
+            try { System.Diagnostics.Process.Start(url); Say(msg, opened, false); }
+            catch { Say(msg, "Open " + url + " in your browser.", false); }
+        }
+
+        private static bool Gone(Control c) { return c == null || c.IsDisposed; }
+
+        private void OnTabShown()
+        {
+            if (_tabs.SelectedTab == _accountTab && AuthClient.IsLoggedIn) RefreshOverview(null);
+            else if (_tabs.SelectedTab == _seatsTab) ShowSeats();
+        }
+
         private static void Replace(Control host, Control content)
         {
             foreach (Control c in host.Controls) c.Dispose();
@@ -124,11 +157,211 @@ namespace CylaNex
             }
             Panel p = Page();
             Line(p, "Your account", 20, 16, 13f, FontStyle.Bold);
-            Label who = Line(p, "Loading…", 20, 52);
-            Button logout = Btn(p, "Log out", 20, 84);
-            logout.Click += (s, e) => { AuthClient.Logout(); ShowAccount(); };
+            _accountInfo = Line(p, "Loading…", 20, 52);
+            _accountInfo.MaximumSize = new Size(Z(380), 0);
+            Label msg = Msg(p, 20, 470);
+            Button activate = Btn(p, "Activate this computer", 20, 320, 180);
+            Button release = Btn(p, "Release this computer", 210, 320, 180);
+            Button subscribe = Btn(p, "Subscribe", 20, 360, 180, true);
+            Button cancel = Btn(p, "Cancel subscription", 210, 360, 180);
+            Button refresh = Btn(p, "Refresh", 20, 400, 180);
+            Button logout = Btn(p, "Log out", 210, 400, 180);
+
+            Line(p, "Profile", 430, 16, 13f, FontStyle.Bold);
+            _name = Field(p, "Name / firm", 430, 52);
+            _phone = Field(p, "Phone", 430, 104);
+            Button save = Btn(p, "Save profile", 430, 156);
+            Line(p, "Password", 430, 210, 13f, FontStyle.Bold);
+            TextBox current = Field(p, "Current password", 430, 246, 300, true);
+            TextBox fresh = Field(p, "New password (min 8)", 430, 298, 300, true);
+            Button change = Btn(p, "Change password", 430, 350);
+
+            activate.Click += (s, e) => Run(activate, () =>
+            {
+                string m, expiry;
+                bool ok = StatusClient.Activate(out m, out expiry);
+                return Tuple.Create(ok, m + (expiry != null ? " Valid until " + expiry + "." : ""));
+            }, r => Done(msg, r.Item1, r.Item2));
+            release.Click += (s, e) => Run(release, () => { string m; bool ok = StatusClient.ReleaseAccount(out m); return Tuple.Create(ok, m); }, r => Done(msg, r.Item1, r.Item2));
+            subscribe.Click += (s, e) => Open(StatusClient.SubscribeUrl(LicenseManager.MachineAccount()), msg, "The checkout is open in your browser.");
+            cancel.Click += (s, e) =>
+            {
+                if (MessageBox.Show(this, "Cancel your NumProof subscription?", "NumProof", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                string account = LicenseManager.MachineAccount();
+                Run(cancel, () => { string m; bool ok = StatusClient.Cancel(account, out m); return Tuple.Create(ok, m); }, r => Done(msg, r.Item1, r.Item2));
+            };
+            refresh.Click += (s, e) => RefreshOverview(refresh);
+            logout.Click += (s, e) => { AuthClient.Logout(); _overview = null; ShowAccount(); };
+            save.Click += (s, e) =>
+            {
+                string name = _name.Text.Trim(), phone = _phone.Text.Trim();
+                Run(save, () => AuthClient.UpdateProfile(name, phone), r => Done(msg, r.Ok, r.Ok ? "Profile saved." : r.Error));
+            };
+            change.Click += (s, e) =>
+            {
+                string cur = current.Text, pw = fresh.Text;
+                Run(change, () => { string m; bool ok = AuthClient.ChangePassword(cur, pw, out m); return Tuple.Create(ok, m); }, r =>
+                {
+                    Say(msg, r.Item2, !r.Item1);
+                    if (r.Item1) { current.Text = ""; fresh.Text = ""; }
+                });
+            };
             Replace(_accountTab, p);
-            Run(null, AuthClient.Me, me => who.Text = me.Ok ? "Logged in as " + me.Email : (me.Error ?? "Could not read your account."));
+            RefreshOverview(null);
+        }
+
+        /// <summary>Shows a call's message; a success reads the account again.</summary>
+        private void Done(Label msg, bool ok, string text)
+        {
+            Say(msg, text, !ok);
+            if (ok) RefreshOverview(null);
+        }
+
+        /// <summary>Reads the account, its overview and this connection's location, then shows them.</summary>
+        private void RefreshOverview(Button btn)
+        {
+            Run(btn, () => Tuple.Create(AuthClient.Me(), StatusClient.Overview(), StatusClient.ConnectionLocation()), r =>
+            {
+                _me = r.Item1; _overview = r.Item2; _location = r.Item3;
+                if (!Gone(_accountInfo))
+                {
+                    _accountInfo.Text = AccountText();
+                    _name.Text = _me.Name ?? "";
+                    _phone.Text = _me.Phone ?? "";
+                }
+                FillSeats();
+            });
+        }
+
+        private string AccountText()
+        {
+            AccountOverview o = _overview;
+            string t = "Name: " + (_me.Name ?? "—") + "\nEmail: " + (_me.Email ?? _me.Error ?? "—") + "\n\n";
+            if (!o.Ok) t += "Could not read your account.\n";
+            else
+            {
+                t += "Subscription: " + o.State + (o.Plan != null ? ", plan " + o.Plan : "") + " (" + o.RupeesPerSeat + " per seat)\n";
+                if (!string.IsNullOrEmpty(o.NextCharge)) t += "Next charge: " + o.NextCharge + "\n";
+                if (!string.IsNullOrEmpty(o.TrialEnd)) t += "Trial ends: " + o.TrialEnd + " (" + o.DaysLeft + " days left)\n";
+                t += "Seats: " + o.SeatsTotal + " in all, " + o.SeatsBound + " bound, " + o.SeatsFree + " free\n";
+                t += "Admin: " + (o.AdminName ?? "") + " <" + (o.AdminEmail ?? "") + ">\n";
+                t += "Add-on: " + o.Addon + (string.IsNullOrEmpty(o.PendingAddon) ? "" : " (pending: " + o.PendingAddon + ")") + "\n";
+                t += "This computer's seat: " + (o.ThisMachine != null ? o.ThisMachine.Id + " (" + o.ThisMachine.Status + ")" : "none") + "\n";
+            }
+            t += "Connection location: " + (_location ?? "unknown") + "\n";
+            t += "This computer: " + Diagnostics.DisplayName + ", account " + Diagnostics.InstallAccount();
+            return t;
+        }
+
+        // ---------- Seats ----------
+        private void ShowSeats()
+        {
+            Panel p = Page();
+            if (!AuthClient.IsLoggedIn)
+            {
+                Line(p, "Log in on the Account tab first to manage seats.", 20, 20, 11f);
+                Replace(_seatsTab, p);
+                return;
+            }
+            _seatList = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false, Location = new Point(Z(20), Z(16)), Size = new Size(Z(740), Z(180)), Font = F(9f) };
+            foreach (string c in new[] { "Seat", "Status", "Invite email", "Location", "Last seen", "This computer" })
+                _seatList.Columns.Add(c, Z(c == "Invite email" ? 170 : 110));
+            p.Controls.Add(_seatList);
+            Label msg = Msg(p, 20, 470);
+
+            TextBox assignTo = Field(p, "Assign a new seat to (email)", 20, 206, 280);
+            Button assign = Btn(p, "Assign", 310, 224, 100, true);
+            TextBox transferTo = Field(p, "Transfer the selected seat to (email)", 430, 206, 220);
+            Button transfer = Btn(p, "Transfer", 660, 224, 100);
+            Button release = Btn(p, "Release selected", 20, 264, 140);
+            Button remove = Btn(p, "Remove selected", 170, 264, 140);
+
+            p.Controls.Add(new Label { Text = "Seats", Location = new Point(Z(20), Z(312)), AutoSize = true, Font = F(9f, FontStyle.Bold) });
+            NumericUpDown count = new NumericUpDown { Location = new Point(Z(20), Z(332)), Width = Z(80), Minimum = 1, Maximum = 500, Font = F(10f) };
+            count.Value = Math.Max(1, Math.Min(500, _overview != null ? _overview.SeatsTotal : 1));
+            p.Controls.Add(count);
+            Button seats = Btn(p, "Change seats", 110, 330, 140);
+            p.Controls.Add(new Label { Text = "Add-on", Location = new Point(Z(300), Z(312)), AutoSize = true, Font = F(9f, FontStyle.Bold) });
+            ComboBox addon = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(Z(300), Z(332)), Width = Z(100), Font = F(10f) };
+            addon.Items.AddRange(new object[] { "none", "web", "fs" });
+            addon.SelectedIndex = 0;
+            p.Controls.Add(addon);
+            Button setAddon = Btn(p, "Change add-on", 410, 330, 140);
+
+            TextBox claimCode = Field(p, "Claim a seat here: code", 20, 376, 180);
+            TextBox claimPw = Field(p, "Password", 210, 376, 180, true);
+            Button claim = Btn(p, "Claim on this computer", 400, 394, 180, true);
+
+            assign.Click += (s, e) =>
+            {
+                string email = assignTo.Text.Trim();
+                if (email.Length == 0) { Say(msg, "Enter an email."); return; }
+                Run(assign, () =>
+                {
+                    string code, pw, m;
+                    bool ok = StatusClient.Assign(email, out code, out pw, out m);
+                    return Tuple.Create(ok, ok ? m + " Pass on the code " + code + " and the password " + pw + "." : m);
+                }, r => Done(msg, r.Item1, r.Item2));
+            };
+            release.Click += (s, e) => OnSeat(release, msg, id => { string m; bool ok = StatusClient.SeatRelease(id, out m); return Tuple.Create(ok, m); });
+            remove.Click += (s, e) => OnSeat(remove, msg, id => { string m; bool ok = StatusClient.SeatRemove(id, out m); return Tuple.Create(ok, m); });
+            transfer.Click += (s, e) =>
+            {
+                string email = transferTo.Text.Trim();
+                if (email.Length == 0) { Say(msg, "Enter an email."); return; }
+                OnSeat(transfer, msg, id =>
+                {
+                    string pw, m;
+                    bool ok = StatusClient.SeatTransfer(id, email, out pw, out m);
+                    return Tuple.Create(ok, ok ? m + " The new password is " + pw + "." : m);
+                });
+            };
+            seats.Click += (s, e) =>
+            {
+                int n = (int)count.Value;
+                Run(seats, () => StatusClient.ChangeSeats(n), r => Changed(msg, r, "The seat count is now " + r.NewQuantity + "."));
+            };
+            setAddon.Click += (s, e) =>
+            {
+                string target = (string)addon.SelectedItem;
+                Run(setAddon, () => StatusClient.ChangeAddon(target), r => Changed(msg, r, "The add-on is now " + r.Addon + "."));
+            };
+            claim.Click += (s, e) =>
+            {
+                string code = claimCode.Text.Trim(), pw = claimPw.Text;
+                Run(claim, () =>
+                {
+                    string m, expiry;
+                    bool ok = StatusClient.Claim(code, pw, out m, out expiry);
+                    return Tuple.Create(ok, m + (ok && expiry != null ? " Valid until " + expiry + "." : ""));
+                }, r => Done(msg, r.Item1, r.Item2));
+            };
+            Replace(_seatsTab, p);
+            FillSeats();
+            RefreshOverview(null);
+        }
+
+        private void OnSeat(Button btn, Label msg, Func<string, Tuple<bool, string>> call)
+        {
+            if (_seatList.SelectedItems.Count == 0) { Say(msg, "Select a seat in the list first."); return; }
+            string id = _seatList.SelectedItems[0].Text;
+            Run(btn, () => call(id), r => Done(msg, r.Item1, r.Item2));
+        }
+
+        /// <summary>Shows a seat or add-on change and opens its payment or authorisation page when it has one.</summary>
+        private void Changed(Label msg, SeatChangeResult r, string text)
+        {
+            Done(msg, r.Ok, r.Ok ? text : r.Error);
+            string url = r.ProrationUrl ?? r.ReplacementAuthUrl;
+            if (r.Ok && !string.IsNullOrEmpty(url)) Open(url, msg, text + " Finish the payment in your browser.");
+        }
+
+        private void FillSeats()
+        {
+            if (Gone(_seatList) || _overview == null) return;
+            _seatList.Items.Clear();
+            foreach (SeatInfo seat in _overview.Seats)
+                _seatList.Items.Add(new ListViewItem(new[] { seat.Id, seat.Status, seat.InviteEmail, seat.Location, seat.LastSeen, seat.BoundHere ? "yes" : "" }));
         }
     }
 }
