@@ -15,6 +15,8 @@ namespace CylaNex
         private readonly TabControl _tabs = new TabControl();
         private readonly TabPage _accountTab = new TabPage("Account");
         private readonly TabPage _seatsTab = new TabPage("Seats");
+        private readonly TabPage _licenceTab = new TabPage("Licence");
+        private Label _verdict;
         // The last reads of the account, shared by the Account page and the Seats tab.
         private AuthResult _me;
         private AccountOverview _overview;
@@ -44,6 +46,7 @@ namespace CylaNex
             _tabs.Font = F(9.5f);
             _tabs.TabPages.Add(_accountTab);
             _tabs.TabPages.Add(_seatsTab);
+            _tabs.TabPages.Add(_licenceTab);
             _tabs.SelectedIndexChanged += (s, e) => OnTabShown();
             // The fill control goes in first so the header docks above it.
             Controls.Add(_tabs);
@@ -54,8 +57,9 @@ namespace CylaNex
                 // Nothing else mints the machine account that --checkin, --poll and the add-in need.
                 LicenseManager.EnsureMachineAccount();
                 // Opening the Control Panel re-verifies the subscription.
-                System.Threading.ThreadPool.QueueUserWorkItem(_ => LicenseFetch.Refresh());
+                Run<bool>(null, LicenseFetch.Refresh, _ => ShowVerdict());
                 ShowAccount();
+                BuildLicence();
             };
         }
 
@@ -136,6 +140,7 @@ namespace CylaNex
         {
             if (_tabs.SelectedTab == _accountTab && AuthClient.IsLoggedIn) RefreshOverview(null);
             else if (_tabs.SelectedTab == _seatsTab) ShowSeats();
+            else if (_tabs.SelectedTab == _licenceTab) ShowVerdict();
         }
 
         private static void Replace(Control host, Control content)
@@ -362,6 +367,72 @@ namespace CylaNex
             _seatList.Items.Clear();
             foreach (SeatInfo seat in _overview.Seats)
                 _seatList.Items.Add(new ListViewItem(new[] { seat.Id, seat.Status, seat.InviteEmail, seat.Location, seat.LastSeen, seat.BoundHere ? "yes" : "" }));
+        }
+
+        // ---------- Licence ----------
+        private void BuildLicence()
+        {
+            Panel p = Page();
+            Line(p, "Access on this computer", 20, 16, 13f, FontStyle.Bold);
+            _verdict = Line(p, "", 20, 48, 10.5f);
+            Label msg = Msg(p, 20, 470);
+
+            Line(p, "Free 15-day trial", 20, 112, 13f, FontStyle.Bold);
+            TextBox email = Field(p, "Email", 20, 146, 300);
+            Button send = Btn(p, "Send code", 330, 164, 130);
+            TextBox code = Field(p, "Code from the email", 20, 198, 140);
+            code.MaxLength = 6;
+            Button start = Btn(p, "Start trial", 170, 216, 150, true);
+
+            Line(p, "Licence key", 20, 268, 13f, FontStyle.Bold);
+            TextBox key = new TextBox { Multiline = true, Location = new Point(Z(20), Z(302)), Size = new Size(Z(600), Z(80)), Font = F(9.5f) };
+            p.Controls.Add(key);
+            Button install = Btn(p, "Install key", 20, 392, 150, true);
+
+            send.Click += (s, e) =>
+            {
+                string em = email.Text.Trim();
+                if (em.Length == 0) { Say(msg, "Enter your email."); return; }
+                Say(msg, "Sending…", false);
+                Run(send, () => { string err; bool ok = TrialClient.RequestOtp(em, out err); return Tuple.Create(ok, err); },
+                    r => Say(msg, r.Item1 ? "We've emailed you a 6-digit code." : r.Item2, !r.Item1));
+            };
+            start.Click += (s, e) =>
+            {
+                string em = email.Text.Trim(), otp = code.Text.Trim();
+                if (em.Length == 0) { Say(msg, "Enter your email."); return; }
+                Say(msg, "Please wait…", false);
+                Run(start, () =>
+                {
+                    string err;
+                    string grant = TrialClient.Verify(em, otp, MachineFingerprint.Compute(), out err);
+                    if (grant != null) TrialManager.SaveGrant(grant);
+                    return Tuple.Create(grant != null, err);
+                }, r => { Say(msg, r.Item1 ? "Your free trial has started." : r.Item2, !r.Item1); ShowVerdict(); });
+            };
+            install.Click += (s, e) =>
+            {
+                string k = key.Text.Trim();
+                LicenseResult res = LicenseManager.Evaluate(k, LicenseManager.MachineAccount(), DateTime.UtcNow);
+                // As LicenseFetch does: only a key for this machine that is Active or Expired is kept.
+                if (res.State == LicenseState.Active || res.State == LicenseState.Expired)
+                {
+                    try { LicenseManager.SaveKey(k); }
+                    catch (Exception ex) { Say(msg, "Could not save the key: " + ex.Message); return; }
+                }
+                Say(msg, res.Message, res.State != LicenseState.Active);
+                ShowVerdict();
+            };
+            Replace(_licenceTab, p);
+            ShowVerdict();
+        }
+
+        private void ShowVerdict()
+        {
+            if (Gone(_verdict)) return;
+            AccessResult a = AccessManager.Evaluate(DateTime.UtcNow);
+            _verdict.ForeColor = a.Unlocked ? bravilio.Brand.Emerald : bravilio.Brand.Red;
+            _verdict.Text = a.Level + ": " + a.Message + (a.Level == AccessLevel.Trial ? " (" + a.TrialDaysLeft + " days left)" : "");
         }
     }
 }

@@ -1,5 +1,7 @@
+using System.Linq;
 using BraviLio.Licensing;
 using Xunit;
+using static CylaNex.Tests.Window;
 
 namespace CylaNex.Tests
 {
@@ -11,6 +13,17 @@ namespace CylaNex.Tests
         public AccountTests()
         {
             Assert.True(AuthClient.Signup(Email, "first password", "Ravi", "98100").Ok);
+        }
+
+        [Fact]
+        public void AccountPageShowsTheAccountAndThisComputersAccount()
+        {
+            using (MainForm form = Open(0))
+            {
+                string account = LicenseManager.MachineAccount();
+                Pump(() => Controls(form).Any(c => c.Text.Contains("Email: " + Email) && c.Text.Contains("Subscription: none")
+                    && c.Text.Contains("account " + account)));
+            }
         }
 
         [Fact]
