@@ -50,7 +50,7 @@ namespace CylaNex
             sb.AppendLine();
 
             Tuple<bool,string,string> reg = ReadAddinRegistration();
-            L("Add-in registered", reg.Item1 ? "yes" : "NO — Excel won't show BraviLio");
+            L("Add-in registered", reg.Item1 ? "yes" : "NO — Excel won't show NumProof");
             if (reg.Item1)
             {
                 L("  LoadBehavior", reg.Item2 + (reg.Item2 == "3" ? " (load at startup)" :
@@ -137,7 +137,7 @@ namespace CylaNex
         {
             try
             {
-                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins\BraviLio"))
+                using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins\NumProof"))
                 {
                     if (k == null) return Tuple.Create(false, "", "");
                     string lb = Convert.ToString(k.GetValue("LoadBehavior"));

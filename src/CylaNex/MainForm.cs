@@ -17,6 +17,11 @@ namespace CylaNex
         private readonly TabPage _seatsTab = new TabPage("Seats");
         private readonly TabPage _licenceTab = new TabPage("Licence");
         private Label _verdict;
+        private readonly TabPage _addinTab = new TabPage("Add-in");
+        private Label _addinState;
+        private readonly TabPage _diagTab = new TabPage("Diagnostics");
+        private TextBox _report;
+        private Label _productCode;
         // The last reads of the account, shared by the Account page and the Seats tab.
         private AuthResult _me;
         private AccountOverview _overview;
@@ -47,6 +52,8 @@ namespace CylaNex
             _tabs.TabPages.Add(_accountTab);
             _tabs.TabPages.Add(_seatsTab);
             _tabs.TabPages.Add(_licenceTab);
+            _tabs.TabPages.Add(_addinTab);
+            _tabs.TabPages.Add(_diagTab);
             _tabs.SelectedIndexChanged += (s, e) => OnTabShown();
             // The fill control goes in first so the header docks above it.
             Controls.Add(_tabs);
@@ -60,6 +67,8 @@ namespace CylaNex
                 Run<bool>(null, LicenseFetch.Refresh, _ => ShowVerdict());
                 ShowAccount();
                 BuildLicence();
+                BuildAddin();
+                BuildDiagnostics();
             };
         }
 
@@ -141,6 +150,8 @@ namespace CylaNex
             if (_tabs.SelectedTab == _accountTab && AuthClient.IsLoggedIn) RefreshOverview(null);
             else if (_tabs.SelectedTab == _seatsTab) ShowSeats();
             else if (_tabs.SelectedTab == _licenceTab) ShowVerdict();
+            else if (_tabs.SelectedTab == _addinTab) ShowAddinState();
+            else if (_tabs.SelectedTab == _diagTab) RefreshReport(null);
         }
 
         private static void Replace(Control host, Control content)
@@ -433,6 +444,102 @@ namespace CylaNex
             AccessResult a = AccessManager.Evaluate(DateTime.UtcNow);
             _verdict.ForeColor = a.Unlocked ? bravilio.Brand.Emerald : bravilio.Brand.Red;
             _verdict.Text = a.Level + ": " + a.Message + (a.Level == AccessLevel.Trial ? " (" + a.TrialDaysLeft + " days left)" : "");
+        }
+
+        // ---------- Add-in ----------
+        private void BuildAddin()
+        {
+            Panel p = Page();
+            Line(p, "NumProof add-in for Excel", 20, 16, 13f, FontStyle.Bold);
+            _addinState = Line(p, "", 20, 52, 10.5f);
+            Line(p, "Folder: " + AddinInstaller.InstallDir, 20, 80);
+            Button install = Btn(p, "Install / update", 20, 116, 150, true);
+            Button uninstall = Btn(p, "Uninstall", 180, 116, 150);
+            Label msg = Msg(p, 20, 162);
+            install.Click += (s, e) =>
+            {
+                Say(msg, "Downloading the add-in…", false);
+                Run(install, () => { string m; bool ok = AddinInstaller.InstallOrUpdate(out m); return Tuple.Create(ok, m); },
+                    r => { Say(msg, r.Item2, !r.Item1); ShowAddinState(); });
+            };
+            uninstall.Click += (s, e) => Run(uninstall, () => { AddinInstaller.Uninstall(); return true; },
+                r => { Say(msg, "The add-in was removed.", false); ShowAddinState(); });
+            Replace(_addinTab, p);
+            ShowAddinState();
+        }
+
+        private void ShowAddinState()
+        {
+            if (Gone(_addinState)) return;
+            bool installed = AddinInstaller.IsInstalled();
+            _addinState.ForeColor = installed ? bravilio.Brand.Emerald : bravilio.Brand.InkSoft;
+            _addinState.Text = installed ? "Installed for Excel." : "Not installed.";
+        }
+
+        // ---------- Diagnostics ----------
+        private void BuildDiagnostics()
+        {
+            Panel p = Page();
+            _report = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Location = new Point(Z(20), Z(16)), Size = new Size(Z(740), Z(230)), Font = new Font(FontFamily.GenericMonospace, 9f), BackColor = Color.White };
+            p.Controls.Add(_report);
+            _productCode = Line(p, "", 20, 254);
+            Button refresh = Btn(p, "Refresh", 610, 252, 150);
+            Label msg = Msg(p, 20, 490);
+
+            Button net = Btn(p, "Test internet", 20, 284, 150);
+            Label netResult = Line(p, "", 180, 291);
+            CheckBox notify = new CheckBox { Text = "Desktop notifications for templates shared with me", Checked = NotificationSettings.Enabled, Location = new Point(Z(20), Z(322)), AutoSize = true, Font = F(9.5f) };
+            p.Controls.Add(notify);
+            Button update = Btn(p, "Check for updates", 20, 352, 150);
+            Label updateResult = Line(p, "", 180, 359);
+            LinkLabel download = new LinkLabel { Text = "Download", Visible = false, AutoSize = true, LinkColor = bravilio.Brand.Violet, Font = F(9.5f) };
+            p.Controls.Add(download);
+            Button remove = Btn(p, "Uninstall NumProof", 20, 450, 150);
+
+            refresh.Click += (s, e) => RefreshReport(refresh);
+            net.Click += (s, e) => { netResult.Text = "Testing…"; Run(net, Diagnostics.TestInternetTime, r => netResult.Text = r); };
+            notify.CheckedChanged += (s, e) => NotificationSettings.Enabled = notify.Checked;
+            update.Click += (s, e) => Run(update, UpdateClient.Check, u =>
+            {
+                download.Visible = u.Ok && u.UpdateAvailable && !string.IsNullOrEmpty(u.Url);
+                download.Tag = u.Url;
+                updateResult.Text = !u.Ok ? "Could not check for updates."
+                    : u.UpdateAvailable ? "Version " + u.Latest + " is available (this is " + u.Current + ")." + (u.Changelog != null ? "\n" + u.Changelog : "")
+                    : "You have the latest version (" + u.Current + ").";
+                download.Location = new Point(updateResult.Left, updateResult.Bottom + Z(4));
+            });
+            download.LinkClicked += (s, e) => Open((string)download.Tag, msg, "The download is open in your browser.");
+            remove.Click += (s, e) =>
+            {
+                if (MessageBox.Show(this, "Remove NumProof from this computer?", "NumProof", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+                Run(remove, Uninstall, r => Say(msg, r, false));
+            };
+            Replace(_diagTab, p);
+        }
+
+        private void RefreshReport(Button btn)
+        {
+            Run(btn, () => Tuple.Create(Diagnostics.BuildReport(), Diagnostics.FindProductCode()), r =>
+            {
+                if (Gone(_report)) return;
+                _report.Text = r.Item1.Replace("\r\n", "\n").Replace("\n", "\r\n");
+                _productCode.Text = "Installer product code: " + (r.Item2 ?? "none found");
+            });
+        }
+
+        /// <summary>Removes the scheduled tasks and the add-in, then hands over to the installer's own uninstall.</summary>
+        private static string Uninstall()
+        {
+            CheckinTask.Remove();
+            AddinInstaller.Uninstall();
+            string code = Diagnostics.FindProductCode();
+            if (code == null) return "The scheduled tasks and the add-in were removed. No installer entry was found for NumProof.";
+            try
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("msiexec.exe", "/x " + code) { UseShellExecute = false });
+                return "The scheduled tasks and the add-in were removed, and the installer is removing NumProof.";
+            }
+            catch (Exception ex) { return "The scheduled tasks and the add-in were removed, but the installer did not start: " + ex.Message; }
         }
     }
 }

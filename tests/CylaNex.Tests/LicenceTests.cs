@@ -45,7 +45,7 @@ namespace CylaNex.Tests
             using (MainForm form = Open(2))
             {
                 string payload = LicenseFormat.BuildPayload(new LicenseInfo { LicenseId = "L1", Account = LicenseManager.MachineAccount(), Issued = DateTime.UtcNow, Expiry = DateTime.UtcNow.AddDays(30) });
-                Controls(form).OfType<TextBox>().Single(t => t.Multiline).Text = LicenseFormat.ComposeKey(payload, new byte[64]);
+                Controls(form).OfType<TextBox>().Single(t => t.Visible && t.Multiline).Text = LicenseFormat.ComposeKey(payload, new byte[64]);
                 Click(form, "Install key");
                 Assert.True(Shows(form, "License key is invalid or corrupted."));
                 Assert.True(Shows(form, "Locked: Start your free 15-day trial, or enter a license key."));
