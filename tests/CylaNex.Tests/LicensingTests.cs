@@ -42,11 +42,26 @@ namespace CylaNex.Tests
         }
 
         [Fact]
-        public void NothingInstalledIsLockedWithTheTrialMessage()
+        public void NothingValidInstalledIsLockedWithTheTrialMessage()
         {
             AccessResult r = AccessManager.Evaluate(DateTime.UtcNow);
             Assert.Equal(AccessLevel.Locked, r.Level);
             Assert.Equal("Start your free 15-day trial, or enter a license key.", r.Message);
+
+            WriteConfig("license.txt", "bm90.c2lnbmVk");
+            TrialManager.SaveGrant("bm90.Z3JhbnRlZA");
+            Assert.Equal(TrialState.Invalid, TrialManager.Evaluate(DateTime.UtcNow).State);
+            r = AccessManager.Evaluate(DateTime.UtcNow);
+            Assert.Equal(AccessLevel.Locked, r.Level);
+            Assert.Equal("Start your free 15-day trial, or enter a license key.", r.Message);
+        }
+
+        [Fact]
+        public void SeatPriceIsShownInWholeRupeesWithA499Fallback()
+        {
+            Assert.Equal("₹499", new AccountOverview().RupeesPerSeat);
+            Assert.Equal("₹499", new AccountOverview { PerSeatAmount = 49950 }.RupeesPerSeat);
+            Assert.Equal("₹1500", new AccountOverview { PerSeatAmount = 150000 }.RupeesPerSeat);
         }
 
         [Fact]
