@@ -156,8 +156,12 @@ namespace CylaNex
 
         private static void Replace(Control host, Control content)
         {
-            foreach (Control c in host.Controls) c.Dispose();
+            // Disposing a control takes it out of its parent's collection, so the old ones are
+            // copied out before they are disposed.
+            Control[] old = new Control[host.Controls.Count];
+            host.Controls.CopyTo(old, 0);
             host.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             host.Controls.Add(content);
         }
 
