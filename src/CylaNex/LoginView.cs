@@ -294,6 +294,7 @@ namespace CylaNex
         {
             Sub("Reset your password", 42);
             TextBox email = Field("Email", 78);
+            email.Width = Z(264);
             Button send = Secondary("Send code", 274, 100);
             TextBox code = Field("6-digit code", 136);
             TextBox pass = Field("New password (min 8)", 188, true);

@@ -83,7 +83,7 @@ namespace CylaNex
 
         private Label Line(Control parent, string text, int x, int y, float pt = 9.5f, FontStyle st = FontStyle.Regular)
         {
-            Label l = new Label { Text = text, Location = new Point(Z(x), Z(y)), AutoSize = true, MaximumSize = new Size(Z(760 - x), 0), Font = F(pt, st), ForeColor = bravilio.Brand.Ink };
+            Label l = new Label { Text = text, Location = new Point(Z(x), Z(y)), AutoSize = true, UseMnemonic = false, MaximumSize = new Size(Z(760 - x), 0), Font = F(pt, st), ForeColor = bravilio.Brand.Ink };
             parent.Controls.Add(l);
             return l;
         }
@@ -110,7 +110,7 @@ namespace CylaNex
 
         private Label Msg(Control parent, int x, int y)
         {
-            Label l = new Label { Location = new Point(Z(x), Z(y)), AutoSize = true, MaximumSize = new Size(Z(740 - x), 0), Font = F(9.5f) };
+            Label l = new Label { Location = new Point(Z(x), Z(y)), AutoSize = true, UseMnemonic = false, MaximumSize = new Size(Z(740 - x), 0), Font = F(9.5f) };
             parent.Controls.Add(l);
             return l;
         }
