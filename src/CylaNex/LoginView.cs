@@ -34,20 +34,27 @@ namespace CylaNex
             // Z.
             AutoScaleMode = AutoScaleMode.None;
             BackColor = bravilio.Brand.Paper;
-            try
-            {
-                // Scale factor relative to the 96 dpi baseline, e.g. 144 dpi gives 1.5; if the
-                // query throws, layout stays at 1.
-                using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) _s = g.DpiX / 96f;
-            }
-            catch { _s = 1f; }
-            // Scaling is never below 1, so low-DPI screens keep the design sizes.
-            if (_s < 1f) _s = 1f;
+            _s = ScreenScale();
             _card.Size = new Size(Z(380), Z(440));
             Controls.Add(_card);
             Resize += (s, e) => Recenter();
             Render();
             Recenter();
+        }
+
+        /// <summary>The screen's scale factor, shared with MainForm.</summary>
+        internal static float ScreenScale()
+        {
+            float s;
+            try
+            {
+                // Scale factor relative to the 96 dpi baseline, e.g. 144 dpi gives 1.5; if the
+                // query throws, layout stays at 1.
+                using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) s = g.DpiX / 96f;
+            }
+            catch { s = 1f; }
+            // Scaling is never below 1, so low-DPI screens keep the design sizes.
+            return s < 1f ? 1f : s;
         }
 
         /// <summary>

@@ -36,12 +36,7 @@ namespace CylaNex
             // Sizes are scaled by hand through Z, as in LoginView.
             AutoScaleMode = AutoScaleMode.None;
             BackColor = bravilio.Brand.Paper;
-            try
-            {
-                using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) _s = g.DpiX / 96f;
-            }
-            catch { _s = 1f; }
-            if (_s < 1f) _s = 1f;
+            _s = LoginView.ScreenScale();
             ClientSize = new Size(Z(800), Z(640));
             StartPosition = FormStartPosition.CenterScreen;
 
