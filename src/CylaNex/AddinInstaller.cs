@@ -64,9 +64,10 @@ namespace CylaNex
                     remote.CopyTo(local, 65536);
 
                 // Per-user, no admin: `%LOCALAPPDATA%\NumProof`. Clean first so
-                // stale files from an older release don't linger alongside the new ones.
+                // stale files from an older release don't linger alongside the new ones;
+                // files still open (Excel running) stop the install with that reason.
                 if (Directory.Exists(InstallDir))
-                    try { Directory.Delete(InstallDir, true); } catch { }
+                    Directory.Delete(InstallDir, true);
                 Directory.CreateDirectory(InstallDir);
                 ZipFile.ExtractToDirectory(tmpZip, InstallDir);
 
@@ -115,11 +116,11 @@ namespace CylaNex
             {
                 try
                 {
-                    Process p = Process.Start(new ProcessStartInfo("certutil.exe", "-user -f -addstore " + store + " \"" + cerPath + "\"")
+                    using (Process p = Process.Start(new ProcessStartInfo("certutil.exe", "-user -f -addstore " + store + " \"" + cerPath + "\"")
                     {
                         UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden
-                    });
-                    if (p != null) p.WaitForExit(15000);
+                    }))
+                        if (p != null) p.WaitForExit(15000);
                 }
                 catch { }
             }

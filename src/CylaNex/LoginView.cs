@@ -113,9 +113,10 @@ namespace CylaNex
         private void Render()
         {
             // The countdown timer must stop before the controls are cleared, or it would keep
-            // ticking against a label that has been removed.
+            // ticking against a label that has been removed. Disposing a control takes it out of
+            // the card and frees its handle.
             StopOtpTimer();
-            _card.Controls.Clear();
+            while (_card.Controls.Count > 0) _card.Controls[0].Dispose();
             AddLogo();
             if (_mode == "login") RenderLogin();
             else if (_mode == "signup") RenderSignup();
@@ -129,6 +130,8 @@ namespace CylaNex
             // A missing or unreadable logo file leaves the picture box empty instead of failing
             // the screen.
             try { logo.Image = Image.FromFile(Path.Combine(Application.StartupPath, "wordmark_color.png")); } catch { }
+            // A picture box leaves its image alone when disposed; the image holds the file open.
+            logo.Disposed += (s, e) => { if (logo.Image != null) logo.Image.Dispose(); };
             _card.Controls.Add(logo);
         }
 
@@ -187,7 +190,7 @@ namespace CylaNex
             Msg(350);
             LinkLabel login = Link("Already have an account? Log in", 384);
 
-            btn.Click += (s, e) => RunAuth(btn, () => AuthClient.Signup(email.Text.Trim(), pass.Text, name.Text.Trim(), phone.Text.Trim()));
+            btn.Click += (s, e) => { string em = email.Text.Trim(), pw = pass.Text, nm = name.Text.Trim(), ph = phone.Text.Trim(); RunAuth(btn, () => AuthClient.Signup(em, pw, nm, ph)); };
             login.LinkClicked += (s, e) => { _mode = "login"; Render(); };
         }
 
@@ -217,7 +220,7 @@ namespace CylaNex
         {
             // This step replaces the card contents without changing _mode, which stays "code".
             StopOtpTimer();
-            _card.Controls.Clear();
+            while (_card.Controls.Count > 0) _card.Controls[0].Dispose();
             AddLogo();
             Sub("Enter the code we emailed", 42);
             SubMuted("Sent to " + em, 72);
@@ -229,7 +232,7 @@ namespace CylaNex
             LinkLabel resend = Link("Resend code", 284);
             LinkLabel change = Link("Use a different email", 312);
 
-            btn.Click += (s, e) => RunAuth(btn, () => AuthClient.VerifyCode(em, code.Text.Trim()));
+            btn.Click += (s, e) => { string c = code.Text.Trim(); RunAuth(btn, () => AuthClient.VerifyCode(em, c)); };
             change.LinkClicked += (s, e) => { _mode = "code"; Render(); };
             resend.LinkClicked += (s, e) =>
             {
@@ -310,7 +313,7 @@ namespace CylaNex
             LinkLabel back = Link("Back to login", 338);
 
             send.Click += (s, e) => SendCode(email, send);
-            btn.Click += (s, e) => RunAuth(btn, () => AuthClient.ResetPassword(email.Text.Trim(), code.Text.Trim(), pass.Text));
+            btn.Click += (s, e) => { string em = email.Text.Trim(), c = code.Text.Trim(), pw = pass.Text; RunAuth(btn, () => AuthClient.ResetPassword(em, c, pw)); };
             back.LinkClicked += (s, e) => { _mode = "login"; Render(); };
         }
 
@@ -371,7 +374,7 @@ namespace CylaNex
         private void ShowLogin2fa(string email, string password)
         {
             StopOtpTimer();
-            _card.Controls.Clear();
+            while (_card.Controls.Count > 0) _card.Controls[0].Dispose();
             AddLogo();
             Sub("Two-factor authentication", 42);
             SubMuted("Enter the 6-digit code from your authenticator app.", 72);
@@ -386,6 +389,10 @@ namespace CylaNex
             code.Focus();
         }
 
+        /// <summary>
+        /// The call runs on a pool thread, so callers read their boxes on the UI thread and hand it
+        /// only the values.
+        /// </summary>
         private void RunAuth(Button btn, Func<AuthResult> call)
         {
             btn.Enabled = false;
