@@ -89,10 +89,10 @@ namespace bravilio
             {
                 // CodeBase is a file URI. LocalPath turns it into a filesystem path, so fonts are
                 // looked up beside the assembly, not in the current directory.
-                string appDir = System.IO.Path.GetDirectoryName(new Uri(typeof(Brand).Assembly.CodeBase).LocalPath);
+                string appDir = Path.GetDirectoryName(new Uri(typeof(Brand).Assembly.CodeBase).LocalPath);
                 foreach (string candidate in new[] {
-                    System.IO.Path.Combine(appDir, "Resources", "fonts"),
-                    System.IO.Path.Combine(appDir, "fonts") })
+                    Path.Combine(appDir, "Resources", "fonts"),
+                    Path.Combine(appDir, "fonts") })
                     if (Directory.Exists(candidate)) return candidate;
             }
             catch { }
@@ -106,7 +106,7 @@ namespace bravilio
             {
                 string dir = FontDir ?? DefaultFontDir();
                 // This does not call Load, so it works whether or not the fonts were registered.
-                string p = dir == null ? null : System.IO.Path.Combine(dir, name);
+                string p = dir == null ? null : Path.Combine(dir, name);
                 return p != null && File.Exists(p) ? p : null;
             }
             catch { return null; }

@@ -314,7 +314,7 @@ namespace BraviLio.Licensing
 				using (var resp = (HttpWebResponse)req.GetResponse())
 				using (var sr = new StreamReader(resp.GetResponseStream()))
 					body = sr.ReadToEnd();
-				var parts = new System.Collections.Generic.List<string>();
+				var parts = new List<string>();
 				foreach (string f in new[] { "city", "region", "country" })
 				{
 					string v = Str(body, f);
@@ -688,9 +688,9 @@ namespace BraviLio.Licensing
 	{
 		/// <summary>GET /templates/shared for this machine's account, bound to
 		/// this machine's fingerprint — only shares still pending are kept.</summary>
-		public static System.Collections.Generic.List<ShareLite> FetchPending()
+		public static List<ShareLite> FetchPending()
 		{
-			var list = new System.Collections.Generic.List<ShareLite>();
+			var list = new List<ShareLite>();
 			try
 			{
 				string account = LicenseManager.MachineAccount();
