@@ -45,45 +45,45 @@ namespace BraviLio.Licensing {
         {
             // With saveToken true, a successful response carrying a token replaces the stored
             // session.
-            return Post("/auth/signup", "{\"email\":" + J(email) + ",\"password\":" + J(password) + ",\"name\":" + J(name) + ",\"phone\":" + J(phone) + "}", true);
+            return Post("/auth/signup", "{\"email\":" + JsonStr(email) + ",\"password\":" + JsonStr(password) + ",\"name\":" + JsonStr(name) + ",\"phone\":" + JsonStr(phone) + "}", true);
         }
 
         public static AuthResult Login(string email, string password, string code = null)
         {
-            string body = "{\"email\":" + J(email) + ",\"password\":" + J(password) + (string.IsNullOrEmpty(code) ? "" : ",\"code\":" + J(code)) + "}";
+            string body = "{\"email\":" + JsonStr(email) + ",\"password\":" + JsonStr(password) + (string.IsNullOrEmpty(code) ? "" : ",\"code\":" + JsonStr(code)) + "}";
             return Post("/auth/login", body, true);
         }
 
         public static AuthResult VerifyCode(string email, string code)
         {
-            return Post("/auth/verify-code", "{\"email\":" + J(email) + ",\"code\":" + J(code) + "}", true);
+            return Post("/auth/verify-code", "{\"email\":" + JsonStr(email) + ",\"code\":" + JsonStr(code) + "}", true);
         }
 
         public static bool RequestCode(string email, out string message)
         {
             // With saveToken false, this call never changes the stored session.
-            AuthResult r = Post("/auth/request-code", "{\"email\":" + J(email) + "}", false);
+            AuthResult r = Post("/auth/request-code", "{\"email\":" + JsonStr(email) + "}", false);
             message = r.Ok ? "We've emailed you a 6-digit code." : (r.Error ?? "Could not send the code.");
             return r.Ok;
         }
 
         public static AuthResult ResetPassword(string email, string code, string newPassword)
         {
-            return Post("/auth/reset-password", "{\"email\":" + J(email) + ",\"code\":" + J(code) + ",\"newPassword\":" + J(newPassword) + "}", true);
+            return Post("/auth/reset-password", "{\"email\":" + JsonStr(email) + ",\"code\":" + JsonStr(code) + ",\"newPassword\":" + JsonStr(newPassword) + "}", true);
         }
 
         public static bool ChangePassword(string current, string newPassword, out string message)
         {
             // authed attaches the stored session as a Bearer header. Without a stored token the
             // request is sent unauthenticated.
-            AuthResult r = Post("/auth/change-password", "{\"currentPassword\":" + J(current) + ",\"newPassword\":" + J(newPassword) + "}", false, true);
+            AuthResult r = Post("/auth/change-password", "{\"currentPassword\":" + JsonStr(current) + ",\"newPassword\":" + JsonStr(newPassword) + "}", false, true);
             message = r.Ok ? "Password changed." : (r.Error ?? "Could not change password.");
             return r.Ok;
         }
 
         public static AuthResult UpdateProfile(string name, string phone)
         {
-            return Post("/auth/update", "{\"name\":" + J(name) + ",\"phone\":" + J(phone) + "}", false, true);
+            return Post("/auth/update", "{\"name\":" + JsonStr(name) + ",\"phone\":" + JsonStr(phone) + "}", false, true);
         }
 
         public static AuthResult Me() { return Get("/auth/me"); }
@@ -134,14 +134,14 @@ namespace BraviLio.Licensing {
             // String values end at the first double quote.
             res.Ok = Regex.IsMatch(body, "\"ok\"\\s*:\\s*true");
             res.Needs2fa = Regex.IsMatch(body, "\"needs2fa\"\\s*:\\s*true");
-            res.Token = S(body, "token");
+            res.Token = Str(body, "token");
             // Only id values starting with "cust_" are taken. Any other id leaves AccountId null.
-            res.AccountId = M(body, "\"id\"\\s*:\\s*\"(cust_[^\"]*)\"");
-            res.Email = S(body, "email");
-            res.Name = S(body, "name");
-            res.Phone = S(body, "phone");
+            res.AccountId = Capture(body, "\"id\"\\s*:\\s*\"(cust_[^\"]*)\"");
+            res.Email = Str(body, "email");
+            res.Name = Str(body, "name");
+            res.Phone = Str(body, "phone");
             // A body without "ok": true counts as failure even on a 200 status.
-            if (!res.Ok) res.Error = S(body, "error") ?? "Something went wrong.";
+            if (!res.Ok) res.Error = Str(body, "error") ?? "Something went wrong.";
             // The session is stored only when saving was requested, ok is true and the token is
             // non-empty.
             if (saveToken && res.Ok && !string.IsNullOrEmpty(res.Token)) Save(res.Token);
@@ -151,15 +151,15 @@ namespace BraviLio.Licensing {
         {
             // we.Response is null when no connection was made. The resulting exception falls
             // through to the generic connectivity message.
-            try { using (StreamReader r = new StreamReader(we.Response.GetResponseStream())) { res.Error = S(r.ReadToEnd(), "error") ?? "Request failed."; } }
+            try { using (StreamReader r = new StreamReader(we.Response.GetResponseStream())) { res.Error = Str(r.ReadToEnd(), "error") ?? "Request failed."; } }
             catch { res.Error = "Couldn't reach BelreTro. Check your internet connection."; }
         }
 
         /// <summary>
         /// Only backslash and double quote are escaped, e.g. a"b becomes "a\"b". Null becomes "".
         /// </summary>
-        static string J(string s) { return "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
-        static string S(string body, string f) { Match m = Regex.Match(body, "\"" + f + "\"\\s*:\\s*\"([^\"]*)\""); return m.Success ? m.Groups[1].Value : null; }
-        static string M(string body, string pat) { Match m = Regex.Match(body, pat); return m.Success ? m.Groups[1].Value : null; }
+        static string JsonStr(string s) { return "\"" + (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""; }
+        static string Str(string body, string f) { Match m = Regex.Match(body, "\"" + f + "\"\\s*:\\s*\"([^\"]*)\""); return m.Success ? m.Groups[1].Value : null; }
+        static string Capture(string body, string pat) { Match m = Regex.Match(body, pat); return m.Success ? m.Groups[1].Value : null; }
     }
 }
